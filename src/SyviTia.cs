@@ -48,7 +48,7 @@ internal static class SyviTia {
         if(!IsInside(helpers, exe) || !Path.GetFileName(exe).StartsWith("SyviTia-", StringComparison.Ordinal) || !Path.GetExtension(exe).Equals(".exe", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException();
         AssertPrivateDirectory(root); AssertPrivateDirectory(helpers); AssertPrivateDirectory(directory); AssertNoReparse(root, directory); AssertNoReparse(root, exe); AssertPlainFile(exe); AssertPlainFile(installer); AssertPlainFile(launcher);
         if(!Path.GetExtension(installer).Equals(".exe", StringComparison.OrdinalIgnoreCase) || !Path.GetFileName(launcher).Equals(Title + ".exe", StringComparison.Ordinal)) throw new InvalidOperationException();
-        bool installed = false;
+        bool approved = false;
         try {
             // The installer stays open with FileShare.Read from hashing until the installer exits,
             // so no other process can rewrite or delete it between the check and the run. The
@@ -64,15 +64,15 @@ internal static class SyviTia {
                     if(!path.Equals(launcher, StringComparison.OrdinalIgnoreCase) || parentProcess.SessionId != Process.GetCurrentProcess().SessionId) throw new UnauthorizedAccessException();
                     // The caller gets "READY\n" and must answer with one line. Anything but "GO",
                     // including end of input (null), exits with 0 and installs nothing. Once
-                    // approved, installed is true, so the installer and its folder are cleaned up
-                    // on every later exit path, including the shutdown timeout.
-                    Ready(); if(ReadApproval() != "GO") return 0; installed = true;
+                    // approved, the installer and its folder are cleaned up on every later exit
+                    // path, including the shutdown timeout.
+                    Ready(); if(ReadApproval() != "GO") return 0; approved = true;
                     if(!parentProcess.WaitForExit(ShutdownTimeout())) { SafeLog("Update cancelled: Workstation or its local server did not stop before the timeout. No installation was attempted."); Alert(language, "Workstation is still closing. The update was not installed. Wait for the local server to stop, then reopen Workstation and try again.", "Workstation est toujours en cours de fermeture. La mise à jour n’a pas été installée. Attendez l’arrêt du serveur local, puis rouvrez Workstation et réessayez."); return 3; }
                     return InstallAndReopen(installer, launcher, language);
                 }
             }
         }
-        finally { if(installed) Cleanup(directory, installer); }
+        finally { if(approved) Cleanup(directory, installer); }
     }
     struct InstallResult { internal readonly int Code; internal readonly bool Finished; internal InstallResult(int code, bool finished){Code=code;Finished=finished;} }
     static InstallResult Install(string installer){

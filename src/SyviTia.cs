@@ -81,7 +81,7 @@ internal static class SyviTia {
         // A timeout returns Finished=false, and the installer is left running. A null process
         // counts as a finished failure.
         try { using(Process p = Process.Start(info)) { if(p == null) return new InstallResult(2, true); if(!p.WaitForExit(InstallerTimeout())) return new InstallResult(1460, false); return new InstallResult(p.ExitCode, true); } }
-        catch(System.ComponentModel.Win32Exception ex) { return new InstallResult(ex.NativeErrorCode == 1223 ? 1223 : ex.NativeErrorCode, true); }
+        catch(System.ComponentModel.Win32Exception ex) { return new InstallResult(ex.NativeErrorCode, true); }
     }
     static int InstallAndReopen(string installer, string launcher, string language){
         bool success;

@@ -84,13 +84,12 @@ internal static class SyviTia {
         catch(System.ComponentModel.Win32Exception ex) { return new InstallResult(ex.NativeErrorCode, true); }
     }
     static int InstallAndReopen(string installer, string launcher, string language){
-        bool success;
         try {
             InstallResult result = Install(installer);
             // The app is not reopened while the installer is still running.
             if(!result.Finished) { SafeLog("The Windows installer did not finish before the 30-minute limit. It was left running and no reboot was initiated."); Alert(language, "Windows is still installing the update. Wait for it to finish, then open Workstation from the Start menu.", "Windows installe toujours la mise à jour. Attendez la fin de l’installation, puis ouvrez Workstation depuis le menu Démarrer."); return 5; }
             // 3010 is counted as success; the messages below report it as restart-required.
-            success=result.Code==0 || result.Code==3010;
+            bool success=result.Code==0 || result.Code==3010;
             SafeLog(success ? (result.Code==3010 ? "Update installed; Windows reported restart-required. No reboot was initiated." : "Update installed successfully.") : "The Windows installer returned exit code " + result.Code + ". Existing data was preserved.");
             bool reopened=Reopen(launcher);
             // A failed reopen takes priority over the install result in the message shown.
